@@ -885,6 +885,21 @@ namespace IBuEngHost
         return result;
     }
 
+    public UInt32 WBuEngDeleteAllRules(string iclFileName)
+    {
+        UInt32 result = (1);
+        try
+        {
+            result = BuEngDeleteAllRules(iclFileName);
+        }
+        catch (Exception ex)
+        {
+            Logger.WriteToLog("BuEngDeleteAllRules threw exception: ", ex);
+        }
+        Logger.WriteToLog("BuEngDeleteAllRules returned:" + result, Logger.OLBULogLevel.TRACE);
+        return result;
+    }
+
     public UInt32 WBuEngGetIncludedStat(string iclFileName, ref UInt64 filecount, ref UInt64 bytecount, Int32 uiProcessId)
     {
       UInt32 result = (1);
@@ -1227,7 +1242,10 @@ namespace IBuEngHost
       for (int i = 0; i < numArrays; i++)
       {
         Console.Write(" {0}", InputStrArray[i]);
-        if (typeof(GenChar) == typeof(char))
+        // A null string is a null pointer, as the .NET Framework's Marshal makes it; Mono's throws
+        if (InputStrArray[i] == null)
+          ptrArray[i] = IntPtr.Zero;
+        else if (typeof(GenChar) == typeof(char))
           ptrArray[i] = Marshal.StringToCoTaskMemUni(InputStrArray[i]);
         else if (typeof(GenChar) == typeof(byte))
           ptrArray[i] = Marshal.StringToCoTaskMemAnsi(InputStrArray[i]);
