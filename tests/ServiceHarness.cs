@@ -145,6 +145,17 @@ namespace IBuEngHost.Tests
             return Service.WRulesAdd(new int[paths.Length], ref paths, Icl, paths.Length);
         }
 
+        /// <summary>
+        /// Two files, a.txt and b.txt, included by the rules and backed up to set1.
+        /// </summary>
+        public string[] BackUpTwoFiles()
+        {
+            string[] files = { MakeFile("a.txt", "alpha"), MakeFile("b.txt", "bravo") };
+            Xunit.Assert.Equal(0u, AddRules(files));
+            Xunit.Assert.Equal(0u, Backup("set1"));
+            return files;
+        }
+
         public uint Backup(string backupSet)
         {
             return Service.WRunBackup(true, false, MachineId, "key", "127.0.0.1", 443, backupSet, Icl, Store,

@@ -130,10 +130,8 @@ namespace IBuEngHost.Tests
         {
             using (ServiceHarness h = new ServiceHarness())
             {
-                string a = h.MakeFile("a.txt", "alpha");
-                string b = h.MakeFile("b.txt", "bravo");
-                Assert.Equal(0u, h.AddRules(a, b));
-                Assert.Equal(0u, h.Backup("set1"));
+                string[] files = h.BackUpTwoFiles();
+                string a = files[0], b = files[1];
                 // the restore reads its list from a pipe, so it waits there until the UI has cancelled
                 string listFile = Path.Combine(h.Root, "list");
                 Process.Start("mkfifo", listFile).WaitForExit();
@@ -156,10 +154,8 @@ namespace IBuEngHost.Tests
         {
             using (ServiceHarness h = new ServiceHarness())
             {
-                string a = h.MakeFile("a.txt", "alpha");
-                string b = h.MakeFile("b.txt", "bravo");
-                Assert.Equal(0u, h.AddRules(a, b));
-                Assert.Equal(0u, h.Backup("set1"));
+                string[] files = h.BackUpTwoFiles();
+                string a = files[0], b = files[1];
                 string target = Path.Combine(h.Root, "restored");
                 Directory.CreateDirectory(target);
                 File.WriteAllText(Path.Combine(target, "a.txt"), "local");
@@ -267,8 +263,7 @@ namespace IBuEngHost.Tests
         {
             using (ServiceHarness h = new ServiceHarness())
             {
-                Assert.Equal(0u, h.AddRules(h.MakeFile("a.txt", "alpha"), h.MakeFile("b.txt", "bravo")));
-                Assert.Equal(0u, h.Backup("set1"));
+                h.BackUpTwoFiles();
                 Assert.Equal(0u, h.Backup("set2"));
 
                 string[] sets = null;
@@ -290,10 +285,8 @@ namespace IBuEngHost.Tests
         {
             using (ServiceHarness h = new ServiceHarness())
             {
-                string a = h.MakeFile("a.txt", "alpha");
-                string b = h.MakeFile("b.txt", "bravo");
-                Assert.Equal(0u, h.AddRules(a, b));
-                Assert.Equal(0u, h.Backup("set1"));
+                string[] files = h.BackUpTwoFiles();
+                string a = files[0], b = files[1];
                 File.WriteAllText(a, "alpha, again");
                 Assert.Equal(0u, h.Backup("set1"));
 
