@@ -218,6 +218,13 @@ static void rules_free(RuleSet *r)
     r->type = NULL;
 }
 
+static void rules_push(RuleSet *r, int type, char *path)
+{
+    r->type = realloc(r->type, (r->path.n + 1) * sizeof *r->type);
+    r->type[r->path.n] = type;
+    list_push(&r->path, path);
+}
+
 /* A missing file is an error only where it must exist. */
 static uint32_t rules_load(const char *icl, int must_exist, RuleSet *r)
 {
@@ -232,11 +239,8 @@ static uint32_t rules_load(const char *icl, int must_exist, RuleSet *r)
     while ((len = getline(&line, &cap, f)) > 0) {
         while (len > 0 && (line[len - 1] == '\n' || line[len - 1] == '\r'))
             line[--len] = 0;
-        if (sscanf(line, "%d %n", &type, &at) == 1 && line[at]) {
-            r->type = realloc(r->type, (r->path.n + 1) * sizeof *r->type);
-            r->type[r->path.n] = type;
-            list_push(&r->path, strdup(line + at));
-        }
+        if (sscanf(line, "%d %n", &type, &at) == 1 && line[at])
+            rules_push(r, type, strdup(line + at));
     }
     free(line);
     fclose(f);
@@ -508,6 +512,30 @@ done:
     return written;
 }
 
+/* Restores the revisions found (-1 where none was) in turn, with a cancel check between files;
+ * answers the code, and in restored how many were written. */
+static uint32_t restore_all(const Catalog *c, const long *found, size_t n, const char *location, int32_t overwrite,
+                            ScanFunc scan, TransferFunc transfer, CancelCheckFunc cancel, FailedFileFunc failed,
+                            int32_t *restored)
+{
+    uint64_t total = 0, done = 0;
+    *restored = 0;
+    for (size_t i = 0; i < n; i++)
+        if (found[i] >= 0)
+            total += c->v[found[i]].size;
+    for (size_t i = 0; i < n; i++) {
+        if (found[i] < 0)
+            continue;
+        if (cancelled(cancel))
+            return BUENG_E_CANCELLED;
+        *restored += restore_revision(c, &c->v[found[i]], location, overwrite, failed, scan);
+        done += c->v[found[i]].size;
+        if (transfer)
+            transfer(PHASE_RESTORE, total, done);
+    }
+    return BUENG_OK;
+}
+
 /* ---------------------------------------------------------------------------------------------
  * rules */
 
@@ -531,9 +559,7 @@ uint32_t RuleAdd(const int32_t *type, const wchar16 **rule_path, const wchar16 *
             r.type[found] = type[i];
             free(path);
         } else {
-            r.type = realloc(r.type, (r.path.n + 1) * sizeof *r.type);
-            r.type[r.path.n] = type[i];
-            list_push(&r.path, path);
+            rules_push(&r, type[i], path);
         }
     }
     if (rc == BUENG_OK)
@@ -750,7 +776,6 @@ uint32_t RunRestore(BOOL enable_ssl, const wchar16 *machine_id, const wchar16 *p
     StrList wanted = {0};
     Catalog c;
     long *found;
-    uint64_t total = 0, done = 0;
     int32_t restored = 0;
     uint32_t rc;
     (void)enable_ssl, (void)passkey, (void)redirector_ip, (void)redirector_port, (void)work_folder;
@@ -787,21 +812,8 @@ uint32_t RunRestore(BOOL enable_ssl, const wchar16 *machine_id, const wchar16 *p
         found[i] = catalog_content(&c, catalog_newest(&c, wanted.v[i]), include_deleted);
         if (found[i] < 0)
             report_failed(failed, wanted.v[i], BUENG_E_FILE_NOT_FOUND);
-        else
-            total += c.v[found[i]].size;
     }
-    for (size_t i = 0; i < wanted.n; i++) {
-        if (found[i] < 0)
-            continue;
-        if (cancelled(cancel)) {
-            rc = BUENG_E_CANCELLED;
-            break;
-        }
-        restored += restore_revision(&c, &c.v[found[i]], location, overwrite_status, failed, scan);
-        done += c.v[found[i]].size;
-        if (transfer)
-            transfer(PHASE_RESTORE, total, done);
-    }
+    rc = restore_all(&c, found, wanted.n, location, overwrite_status, scan, transfer, cancel, failed, &restored);
     if (restore_file_list_size)
         *restore_file_list_size = restored;
     free(found);
@@ -821,7 +833,7 @@ uint32_t BuEngRestoreEarlierRevisionByBackupTime(
 {
     char *location;
     Catalog c;
-    uint64_t total = 0, done = 0;
+    int32_t restored;
     uint32_t rc;
     (void)enable_ssl, (void)passkey, (void)redirector_ip, (void)redirector_port, (void)work_folder;
     (void)temp_folder;
@@ -843,8 +855,6 @@ uint32_t BuEngRestoreEarlierRevisionByBackupTime(
                 found[i] = (long)j;
         if (found[i] < 0)
             report_failed(failed, file, BUENG_E_REVISION_NOT_FOUND);
-        else
-            total += c.v[found[i]].size;
         if (backup_ids)
             backup_ids[i] = found[i] < 0 ? 0 : c.v[found[i]].id;
         if (backup_versions)
@@ -853,18 +863,8 @@ uint32_t BuEngRestoreEarlierRevisionByBackupTime(
         free(name);
         free(file);
     }
-    for (int32_t i = 0; i < restore_file_size; i++) {
-        if (found[i] < 0)
-            continue;
-        if (cancelled(cancel)) {
-            rc = BUENG_E_CANCELLED;
-            break;
-        }
-        restore_revision(&c, &c.v[found[i]], location, overwrite_status, failed, scan);
-        done += c.v[found[i]].size;
-        if (transfer)
-            transfer(PHASE_RESTORE, total, done);
-    }
+    rc = restore_all(&c, found, (size_t)restore_file_size, location, overwrite_status, scan, transfer, cancel, failed,
+                     &restored);
     free(found);
     free(location);
     catalog_free(&c);
