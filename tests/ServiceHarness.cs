@@ -16,9 +16,7 @@ namespace IBuEngHost.Tests
     internal sealed class RecordingCallbacks : IBuEngCallbacks
     {
         public readonly List<string> Scanned = new List<string>();
-        public readonly List<int> ScanReasons = new List<int>();
         public readonly List<string> Failed = new List<string>();
-        public readonly List<string> Exceptions = new List<string>();
         public int Transfers;
 
         public void backupEngine_OnScan(int reason, string directory, string file, ulong byteCount, long deltaByteCount)
@@ -26,7 +24,6 @@ namespace IBuEngHost.Tests
             lock (this)
             {
                 Scanned.Add(Path.Combine(directory, file));
-                ScanReasons.Add(reason);
             }
         }
 
@@ -49,10 +46,6 @@ namespace IBuEngHost.Tests
 
         public void backupEngine_OnException(string msg, string exceptionName, string methodName)
         {
-            lock (this)
-            {
-                Exceptions.Add(msg);
-            }
         }
 
         /// <summary>
