@@ -62,10 +62,14 @@ namespace IBuEngHost.Tests
         }
 
         /// <summary>
-        /// What the log got since the test began.
+        /// What the log got since the test began; empty while the host has not written it yet.
         /// </summary>
         private string Log()
         {
+            if (!File.Exists(m_log))
+            {
+                return String.Empty;
+            }
             using (FileStream stream = new FileStream(m_log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 stream.Seek(Math.Min(m_logStart, stream.Length), SeekOrigin.Begin);
