@@ -1087,10 +1087,12 @@ namespace IBuEngHost
                     nCount += 1;
                 }
                 backupSetNames = output;
+                backupSetCount = setCount;
             }
             else
             {
                 backupSetNames = null;
+                backupSetCount = 0;
             }
         }
         catch (Exception ex)

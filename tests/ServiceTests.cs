@@ -271,12 +271,14 @@ namespace IBuEngHost.Tests
                 Assert.Equal(0u, h.Service.WBuEngGetListOfBackupSets(false, ServiceHarness.MachineId, "key", "127.0.0.1", 443,
                                                                      h.Store, h.Root, h.Root, ref sets, ref count));
                 Assert.Equal(new[] { "set1", "set2" }, sets);
+                Assert.Equal(2, count);
 
                 // a machine without backups has no sets
                 sets = null;
                 Assert.Equal(0u, h.Service.WBuEngGetListOfBackupSets(false, "machine-2", "key", "127.0.0.1", 443,
                                                                      h.Store, h.Root, h.Root, ref sets, ref count));
                 Assert.Null(sets);
+                Assert.Equal(0, count);
             }
         }
 
