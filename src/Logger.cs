@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace IBuEngHost
 {
@@ -39,10 +40,21 @@ namespace IBuEngHost
             Write(level, msg);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void WriteToLog(string msg, Exception ex)
         {
             Write(OLBULogLevel.INFO, msg + " " + ex);
+            RaiseLogException(msg, ex);
+        }
 
+        /// <summary>
+        /// A frame of its own, so that a handler finds the logger's two frames (this one and
+        /// WriteToLog) between itself and the method that logged, as Program.OnLogException
+        /// expects; neither is inlined.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RaiseLogException(string msg, Exception ex)
+        {
             LogExceptionHandler handler = LogException;
             if (handler != null)
             {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 
@@ -17,6 +18,7 @@ namespace IBuEngHost.Tests
     {
         public readonly List<string> Scanned = new List<string>();
         public readonly List<string> Failed = new List<string>();
+        public readonly List<string> Exceptions = new List<string>();
         public int Transfers;
 
         public void backupEngine_OnScan(int reason, string directory, string file, ulong byteCount, long deltaByteCount)
@@ -46,6 +48,10 @@ namespace IBuEngHost.Tests
 
         public void backupEngine_OnException(string msg, string exceptionName, string methodName)
         {
+            lock (this)
+            {
+                Exceptions.Add(exceptionName + " in " + methodName);
+            }
         }
 
         /// <summary>
@@ -80,6 +86,10 @@ namespace IBuEngHost.Tests
     /// channel) and calls it through a duplex channel, as the UI does over the pipe. Each
     /// instance has its own folder for the files, the rules and the store.
     /// </summary>
+    /// <remarks>
+    /// Given an application domain, the service is hosted there, with its logged exceptions sent
+    /// back to the caller as Program.Main joins them.
+    /// </remarks>
     internal sealed class ServiceHarness : IDisposable
     {
         public const string MachineId = "machine-1";
@@ -94,7 +104,11 @@ namespace IBuEngHost.Tests
         private readonly DuplexChannelFactory<IBuEngWCFInterface> m_factory;
         private readonly ChannelFactory<IBuEngWCFInterface> m_secondFactory;
 
-        public ServiceHarness()
+        public ServiceHarness() : this(null)
+        {
+        }
+
+        public ServiceHarness(AppDomain domain)
         {
             Root = Path.Combine(Path.GetTempPath(), "ibueng-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Root, "files"));
@@ -106,15 +120,47 @@ namespace IBuEngHost.Tests
             string address = "net.tcp://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/PipeIDP";
             probe.Stop();
 
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            binding.MaxReceivedMessageSize = 64 * 1024 * 1024;
-            m_host = new ServiceHost(typeof(SymantecBackup));
-            m_host.AddServiceEndpoint(typeof(IBuEngWCFInterface), binding, address);
-            m_host.Open();
+            NetTcpBinding binding = Binding();
+            if (domain == null)
+            {
+                m_host = OpenHost(address);
+            }
+            else
+            {
+                domain.SetData("address", address);
+                domain.DoCallBack(OpenHostJoinedToTheLog);
+            }
 
             m_factory = new DuplexChannelFactory<IBuEngWCFInterface>(new InstanceContext(Callbacks), binding, new EndpointAddress(address));
             Service = m_factory.CreateChannel();
             m_secondFactory = new DuplexChannelFactory<IBuEngWCFInterface>(new InstanceContext(new RecordingCallbacks()), binding, new EndpointAddress(address));
+        }
+
+        private static NetTcpBinding Binding()
+        {
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            binding.MaxReceivedMessageSize = 64 * 1024 * 1024;
+            return binding;
+        }
+
+        private static ServiceHost OpenHost(string address)
+        {
+            ServiceHost host = new ServiceHost(typeof(SymantecBackup));
+            host.AddServiceEndpoint(typeof(IBuEngWCFInterface), Binding(), address);
+            host.Open();
+            return host;
+        }
+
+        /// <summary>
+        /// The host opened in another domain; it ends when that domain is unloaded.
+        /// </summary>
+        private static ServiceHost s_domainHost;
+
+        private static void OpenHostJoinedToTheLog()
+        {
+            MethodInfo onLogException = typeof(Program).GetMethod("OnLogException", BindingFlags.NonPublic | BindingFlags.Static);
+            Logger.LogException += (Logger.LogExceptionHandler)Delegate.CreateDelegate(typeof(Logger.LogExceptionHandler), onLogException);
+            s_domainHost = OpenHost((string)AppDomain.CurrentDomain.GetData("address"));
         }
 
         /// <summary>
@@ -193,7 +239,10 @@ namespace IBuEngHost.Tests
             {
                 m_factory.Abort();
                 m_secondFactory.Abort();
-                m_host.Abort();
+                if (m_host != null)
+                {
+                    m_host.Abort();
+                }
             }
             finally
             {

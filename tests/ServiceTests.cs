@@ -328,6 +328,38 @@ namespace IBuEngHost.Tests
         }
 
         [Fact]
+        public void ALoggedExceptionIsSentBackToTheCallerWithTheMethodThatLoggedIt()
+        {
+            // the host without a working engine, in a domain of its own: its static constructor
+            // fails to load the library, and every call then throws
+            string folder = Path.Combine(Path.GetTempPath(), "ibuenghost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string name in new[] { "IBuEngHost.exe", "IBuEngHost.exe.config", "IBuEngHost.Tests.dll", "libkernel32.so", "libadvapi32.so" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(folder, name));
+            }
+            File.WriteAllText(Path.Combine(folder, "IBuEng.dll"), "not a library");
+            AppDomain domain = AppDomain.CreateDomain("no engine", null, new AppDomainSetup { ApplicationBase = folder });
+            try
+            {
+                using (ServiceHarness h = new ServiceHarness(domain))
+                {
+                    Assert.Equal(1u, h.AddRules(h.MakeFile("a.txt", "alpha")));
+
+                    h.Callbacks.WaitFor(() => h.Callbacks.Exceptions.Count == 2);
+                    Assert.Equal(new[] { "System.ComponentModel.Win32Exception in IBuEngHost.SymantecBackup..cctor",
+                                         "System.NullReferenceException in IBuEngHost.SymantecBackup.WRulesAdd" },
+                                 h.Callbacks.Exceptions);
+                }
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void SubscriptionCheckIsRefused()
         {
             using (ServiceHarness h = new ServiceHarness())
