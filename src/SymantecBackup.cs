@@ -1304,7 +1304,10 @@ namespace IBuEngHost
                     if (m_idpProcess != IntPtr.Zero)
                     {
                         Logger.WriteToLog("STARTING - OpenProcessToken: {0}", m_idpProcess, Logger.OLBULogLevel.INFO);
-                        if (OpenProcessToken(m_idpProcess, System.Security.Principal.TokenAccessLevels.AllAccess, ref m_ourUserToken))
+                        // Only a process of the calling user; a binding that names no caller leaves the host's own account
+                        WindowsIdentity caller = ServiceSecurityContext.Current != null ? ServiceSecurityContext.Current.WindowsIdentity : WindowsIdentity.GetCurrent();
+                        if (OpenProcessToken(m_idpProcess, System.Security.Principal.TokenAccessLevels.AllAccess, ref m_ourUserToken) &&
+                            new WindowsIdentity(m_ourUserToken).Name == caller.Name)
                         {
                             Logger.WriteToLog("COMPLETED - OpenProcessToken", Logger.OLBULogLevel.TRACE);
 

@@ -70,6 +70,17 @@ namespace IBuEngHost.Tests
                 // without a UI process to act for, the service does not ask the engine
                 ulong files = 0;
                 Assert.Equal(1u, h.Service.WBuEngGetIncludedStat(h.Icl, ref files, ref bytes, int.MaxValue));
+
+                // nor for a process of another user than the caller
+                ProcessStartInfo start = new ProcessStartInfo("setpriv", "--reuid=nobody --regid=nogroup --clear-groups sh -c 'echo; exec sleep 30'");
+                start.UseShellExecute = false;
+                start.RedirectStandardOutput = true;
+                using (Process other = Process.Start(start))
+                {
+                    other.StandardOutput.ReadLine();
+                    Assert.Equal(1u, h.Service.WBuEngGetIncludedStat(h.Icl, ref files, ref bytes, other.Id));
+                    other.Kill();
+                }
             }
         }
 
