@@ -199,7 +199,7 @@ namespace IBuEngHost
         [OperationContract]
 	    void WBuEngGetErrorString(
             uint code,
-            System.Text.StringBuilder errorString,
+            ref System.Text.StringBuilder errorString,
             uint cchString,
             ref uint amt
         );

@@ -1131,7 +1131,7 @@ namespace IBuEngHost
       return result;
     }
 
-    public void WBuEngGetErrorString(uint code, StringBuilder errorString, uint cchString, ref uint amt)
+    public void WBuEngGetErrorString(uint code, ref StringBuilder errorString, uint cchString, ref uint amt)
     {
       // Call PInvoke
 

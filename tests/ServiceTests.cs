@@ -325,7 +325,8 @@ namespace IBuEngHost.Tests
             {
                 uint code = h.Service.WBuEngRuleRemove(Path.Combine(h.Root, "none.txt"), h.Icl);
                 uint amt = 0;
-                h.Service.WBuEngGetErrorString(code, new StringBuilder(256), 256, ref amt);
+                StringBuilder text = new StringBuilder(256);
+                h.Service.WBuEngGetErrorString(code, ref text, 256, ref amt);
 
                 Assert.True(amt > 0);
                 string logged = "BuEngGetErrorString returned: (0x" + code.ToString("X8") + "), ";
@@ -334,6 +335,8 @@ namespace IBuEngHost.Tests
                 {
                     string line = log.ReadToEnd().Split('\n').Last(l => l.Contains(logged));
                     Assert.Equal((int)amt, line.Substring(line.IndexOf(logged) + logged.Length).TrimEnd('\r').Length);
+                    // the caller's buffer holds the text
+                    Assert.Equal(line.Substring(line.IndexOf(logged) + logged.Length).TrimEnd('\r'), text.ToString());
                 }
             }
         }
