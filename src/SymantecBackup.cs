@@ -525,6 +525,7 @@ namespace IBuEngHost
         uint ruleCount = BuEngGetRuleStat(iclFile);
         uint rc = 0;
         uint remoteFileCount = 0;
+        System.Collections.Generic.List<string> remoteFiles = new System.Collections.Generic.List<string>();
         for (int i = 0; i < ruleCount - 1 && rc == 0; i++)
         {
             try
@@ -557,6 +558,7 @@ namespace IBuEngHost
                         {
                             WRuleAdd(0, filename, localRuleFileForRemoteFiles);
                             WBuEngRuleRemove(filename, iclFile);
+                            remoteFiles.Add(filename);
                             remoteFileCount++;
                             i--;
                             ruleCount--;
@@ -607,6 +609,10 @@ namespace IBuEngHost
                 }
             }
         }
+
+        // Put the rules of the remote files back in the user's rule file for the next backup
+        foreach (string remoteFile in remoteFiles)
+            WRuleAdd(0, remoteFile, iclFile);
       }
       catch (Exception ex)
       {

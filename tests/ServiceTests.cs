@@ -121,7 +121,10 @@ namespace IBuEngHost.Tests
                     Assert.Equal(0u, h.Backup("set1"));
 
                     Assert.Contains(unseen, File.ReadAllText(remoteRules));
-                    Assert.DoesNotContain(unseen, File.ReadAllText(h.Icl));
+                    // the user's rules are as they were, so the next backup moves it again
+                    Assert.Contains(unseen, File.ReadAllText(h.Icl));
+                    Assert.Equal(0u, h.Backup("set1"));
+                    Assert.Contains(unseen, File.ReadAllText(remoteRules));
                     ulong[] ids;
                     byte[] deleted;
                     string[] stored = h.List("set1", false, out ids, out deleted);
