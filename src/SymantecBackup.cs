@@ -597,9 +597,12 @@ namespace IBuEngHost
                     try
                     {
                         Logger.WriteToLog("STARTING - RunBackup", Logger.OLBULogLevel.INFO);
-                        result = RunBackup(false, true, machineID, passkey, redirectorIP, redirectorPort,
+                        uint remoteResult = RunBackup(false, true, machineID, passkey, redirectorIP, redirectorPort,
                                            backupSetName, localRuleFileForRemoteFiles, path, workFolder, tempFolder,
                                            scanFunc, transferFunc, cancelFunc, failedFileFunc);
+                        // A failed backup of the user files stays the result
+                        if (ruleCount <= 1 || result == 0)
+                            result = remoteResult;
                         Logger.WriteToLog("COMPLETED - RunBackup", Logger.OLBULogLevel.INFO);
                     }
                     catch (Exception ex)
