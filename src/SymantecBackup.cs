@@ -585,8 +585,8 @@ namespace IBuEngHost
           Logger.WriteToLog("RunBackup threw exception: ", ex);
         }
 
-        // Do we need to switch user context to back up remote files (requires admin access)
-        if (remoteFileCount > 0)
+        // Do we need to switch user context to back up remote files (requires admin access), unless cancelled
+        if (remoteFileCount > 0 && !IsOperationCancelled())
         {
             Logger.WriteToLog("Switching user context to back up remote files, for {0} files", remoteFileCount,
                 Logger.OLBULogLevel.INFO);
