@@ -337,9 +337,10 @@ namespace IBuEngHost.Tests
                                                                           FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     string line = log.ReadToEnd().Split('\n').Last(l => l.Contains(logged));
-                    Assert.Equal((int)amt, line.Substring(line.IndexOf(logged) + logged.Length).TrimEnd('\r').Length);
+                    string loggedText = line.Substring(line.IndexOf(logged) + logged.Length).TrimEnd('\r');
+                    Assert.Equal((int)amt, loggedText.Length);
                     // the caller's buffer holds the text
-                    Assert.Equal(line.Substring(line.IndexOf(logged) + logged.Length).TrimEnd('\r'), text.ToString());
+                    Assert.Equal(loggedText, text.ToString());
                 }
             }
         }
