@@ -507,7 +507,7 @@ namespace IBuEngHost
           }
       }
 
-      uint result = (1);
+      uint result = 1;
       ResetCancelState();
       if (IBuEngHostDefs.GetNativePlatformType() == PlatformVssType.ARCH_INVALID)
           useVSS = false;
@@ -818,7 +818,7 @@ namespace IBuEngHost
         OverwriteStatus overwriteStatus,
         Int32 uiProcessId)
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       ResetCancelState();
       Logger.WriteToLog("starting restore for backupSet: " + backupSetName);
 
@@ -848,7 +848,7 @@ namespace IBuEngHost
 
     public UInt32 WRuleAdd(Int32 type, string rulePath, string iclFileName)
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       int[] nType = new[] { type };
       string[] sRulePath = new[] { rulePath };
       try
@@ -865,7 +865,7 @@ namespace IBuEngHost
 
     public UInt32 WRulesAdd(Int32[] type, ref string[] rulePath, string iclFileName, int count)
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       ResetCancelState();
       try
       {
@@ -881,7 +881,7 @@ namespace IBuEngHost
 
     public UInt32 WBuEngRuleRemove(string filePath, string iclFileName)
     {
-        UInt32 result = (1);
+        UInt32 result = 1;
         try
         {
             result = BuEngRuleRemove(filePath, iclFileName);
@@ -896,7 +896,7 @@ namespace IBuEngHost
 
     public UInt32 WBuEngDeleteAllRules(string iclFileName)
     {
-        UInt32 result = (1);
+        UInt32 result = 1;
         try
         {
             result = BuEngDeleteAllRules(iclFileName);
@@ -911,7 +911,7 @@ namespace IBuEngHost
 
     public UInt32 WBuEngGetIncludedStat(string iclFileName, ref UInt64 filecount, ref UInt64 bytecount, Int32 uiProcessId)
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       ResetCancelState();
 
       using (ImpersonationHelper imp = new ImpersonationHelper(uiProcessId))
@@ -949,7 +949,7 @@ namespace IBuEngHost
     {
       IntPtr pFiles = IntPtr.Zero;
       IntPtr pPaths = IntPtr.Zero;
-      UInt32 result = (1);
+      UInt32 result = 1;
       ResetCancelState();
       try
       {
@@ -1000,7 +1000,7 @@ namespace IBuEngHost
         OverwriteStatus overwriteStatus,
         Int32 uiProcessId)
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       ResetCancelState();
       Logger.WriteToLog("Switching user context to restore files", Logger.OLBULogLevel.INFO);
       using (ImpersonationHelper imp = new ImpersonationHelper(uiProcessId))
@@ -1042,7 +1042,7 @@ namespace IBuEngHost
         ref Int64[] fileModTimes, ref UInt64[] sizesInBytes,
         bool includeDeleted, ref int revisionCount)
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       ResetCancelState();
       try
       {
@@ -1073,7 +1073,7 @@ namespace IBuEngHost
         ref int backupSetCount)
     {
         int setCount = 1;
-        UInt32 result = (1);
+        UInt32 result = 1;
         ResetCancelState();
         string[] inputIntPtr = new string[setCount];
         IntPtr pMarShalledInput = StringArrayToIntPtr<char>(inputIntPtr);
@@ -1125,7 +1125,7 @@ namespace IBuEngHost
             string tempFolder,
         ulong[] fileIDs, int numFileIds)
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       ResetCancelState();
       try
       {
@@ -1171,7 +1171,7 @@ namespace IBuEngHost
                                                bool includeDeleted,
                                                ref int backupFileCount)
     {
-        UInt32 result = (1);
+        UInt32 result = 1;
         ResetCancelState();
         try
         {
@@ -1192,7 +1192,7 @@ namespace IBuEngHost
 
     public UInt32 WLegacy_IsSubscribed()
     {
-      UInt32 result = (1);
+      UInt32 result = 1;
       try
       {
         result = Legacy_IsSubscribed();
