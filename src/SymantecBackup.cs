@@ -1075,19 +1075,19 @@ namespace IBuEngHost
         int setCount = 1;
         UInt32 result = 1;
         ResetCancelState();
-        string[] inputIntPtr = new string[setCount];
-        IntPtr pMarShalledInput = StringArrayToIntPtr<char>(inputIntPtr);
+        string[] inputNames = new string[setCount];
+        IntPtr pMarshalledInput = StringArrayToIntPtr<char>(inputNames);
         try
         {
             result = BuEngGetListOfBackupSets(enableSsl, machineID, passkey, redirectorIP, redirectorPort,
                                           path, workFolder, tempFolder,
-                                          ref pMarShalledInput, ref setCount);
+                                          ref pMarshalledInput, ref setCount);
 
-            if (setCount > 0 && result == 0 && pMarShalledInput != IntPtr.Zero)
+            if (setCount > 0 && result == 0 && pMarshalledInput != IntPtr.Zero)
             {
                 string[] output = new string[setCount];
 
-                string[] CppizedArray = IntPtrToStringArray<char>(setCount, pMarShalledInput);
+                string[] CppizedArray = IntPtrToStringArray<char>(setCount, pMarshalledInput);
 
                 int nCount = 0;
                 foreach (string item in CppizedArray)
