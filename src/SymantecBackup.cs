@@ -1085,17 +1085,7 @@ namespace IBuEngHost
 
             if (setCount > 0 && result == 0 && pMarshalledInput != IntPtr.Zero)
             {
-                string[] output = new string[setCount];
-
-                string[] CppizedArray = IntPtrToStringArray<char>(setCount, pMarshalledInput);
-
-                int nCount = 0;
-                foreach (string item in CppizedArray)
-                {
-                    output[nCount] = item;
-                    nCount += 1;
-                }
-                backupSetNames = output;
+                backupSetNames = IntPtrToStringArray<char>(setCount, pMarshalledInput);
                 backupSetCount = setCount;
             }
             else
