@@ -563,9 +563,7 @@ namespace IBuEngHost
                 quotas.MaxDepth = 256;
                 quotas.MaxNameTableCharCount = 1 * 1024 * 1024; //default 16384
 
-                // Sets the binding's ReaderQuotas property through reflection, replacing the whole
-                // quotas object at once.
-                pipeBinding.GetType().GetProperty("ReaderQuotas").SetValue(pipeBinding, quotas, null);
+                pipeBinding.ReaderQuotas = quotas;
 
                 // Create the Service Host and service for this app
                 ServiceHost serviceHost = new ServiceHost(typeof(SymantecBackup));
