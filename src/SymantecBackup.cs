@@ -524,7 +524,6 @@ namespace IBuEngHost
 
         uint ruleCount = BuEngGetRuleStat(iclFile);
         uint rc = 0;
-        uint remoteFileCount = 0;
         System.Collections.Generic.List<string> remoteFiles = new System.Collections.Generic.List<string>();
         for (int i = 0; i < ruleCount - 1 && rc == 0; i++)
         {
@@ -559,7 +558,6 @@ namespace IBuEngHost
                             WRuleAdd(0, filename, localRuleFileForRemoteFiles);
                             WBuEngRuleRemove(filename, iclFile);
                             remoteFiles.Add(filename);
-                            remoteFileCount++;
                             i--;
                             ruleCount--;
                         }
@@ -586,9 +584,9 @@ namespace IBuEngHost
         }
 
         // Do we need to switch user context to back up remote files (requires admin access), unless cancelled
-        if (remoteFileCount > 0 && !IsOperationCancelled())
+        if (remoteFiles.Count > 0 && !IsOperationCancelled())
         {
-            Logger.WriteToLog("Switching user context to back up remote files, for {0} files", remoteFileCount,
+            Logger.WriteToLog("Switching user context to back up remote files, for {0} files", remoteFiles.Count,
                 Logger.OLBULogLevel.INFO);
             using (ImpersonationHelper imp = new ImpersonationHelper(uiProcessId))
             {
